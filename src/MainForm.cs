@@ -118,9 +118,7 @@ namespace FLAC_Optimizer
                 File.Delete(flac);
                 File.Move(lpFileName, flac);
                 System.Threading.Interlocked.Add(ref this.savedsize, num);
-                // Integer division yields a whole percent: 1,000,000 bytes shrunk by 12,345 gives
-                // 1, shown as "1.00".
-                state = (num * 100L / orgsize).ToString("0.00") + "％ decreased";
+                state = (num * 100.0 / orgsize).ToString("0.00") + "％ decreased";
             }
             else
             {
@@ -184,7 +182,8 @@ namespace FLAC_Optimizer
             
             foreach (ListViewItem listViewItem in this.listView1.Items)
             {
-                // Column 1 holds the byte size recorded when the file was added, not re-read now.
+                // Column 1 holds the byte size recorded when the file was added; each worker re-reads
+                // the size the file has when the run starts.
                 long orgsize = Convert.ToInt64(listViewItem.SubItems[1].Text);
                 this.ff.Add(new FlacFile(listViewItem.Index, orgsize, listViewItem.SubItems[5].Text));
             }
@@ -199,9 +198,7 @@ namespace FLAC_Optimizer
                 this.listView1.Items[result.index].SubItems[2].Text = result.tempsize;
                 this.listView1.Items[result.index].SubItems[3].Text = result.delta;
                 this.listView1.Items[result.index].SubItems[4].Text = result.state;
-                // Integer division drops the sub-KB remainder before the unit scaling: 1,572,864
-                // bytes gives 1536 KB, 1.5 MB.
-                this.kb = (double)(this.savedsize / 1024L);
+                this.kb = this.savedsize / 1024.0;
                 this.mb = this.kb / 1024.0;
                 this.gb = this.mb / 1024.0;
                 if (this.gb >= 1.0)
@@ -240,7 +237,7 @@ namespace FLAC_Optimizer
                 {
                     try
                     {
-                        var result = this.Optimize(this.ff[i].path, this.ff[i].orgsize, this.ff[i].index);
+                        var result = this.Optimize(this.ff[i].path, new FileInfo(this.ff[i].path).Length, this.ff[i].index);
                         progress.Report(result);
                         // current may already include other workers' increments, so the taskbar
                         // value can jump ahead by more than one.
@@ -258,8 +255,8 @@ namespace FLAC_Optimizer
             // Strips the running prefix so only the saved amount remains; it matches only if the
             // label text was built from these same final counts.
             this.label1.Text = this.label1.Text.Replace("実行中... " + this.current + "/" + this.count + "   ", "");
-            // If every file failed, totalorgsize is zero and this division throws.
-            this.label3.Text = "Optimized AVG  " + (this.savedsize * 100L / this.totalorgsize).ToString("0.00") + "％";
+            // If every file failed, totalorgsize is zero and the average reads NaN.
+            this.label3.Text = "Optimized AVG  " + (this.savedsize * 100.0 / this.totalorgsize).ToString("0.00") + "％";
             SystemSounds.Asterisk.Play();
             TaskbarManager.Instance.SetProgressState(TaskbarProgressBarState.NoProgress);
             this.gb = this.mb = this.kb = (double)(this.count = this.current = 0);

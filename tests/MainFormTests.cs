@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -58,6 +60,45 @@ namespace FLAC_Optimizer.Tests
         private void Drop(params string[] paths)
         {
             this.Call("listView1_DragDrop", this.form, new DragEventArgs(new DataObject(DataFormats.FileDrop, paths), 0, 0, 0, DragDropEffects.All, DragDropEffects.All));
+        }
+
+        // A 16-bit mono tone with a little noise, encoded by Debian's flac with the given options.
+        private string Encode(string name, string options)
+        {
+            string wav = Path.Combine(this.dir, name + ".wav");
+            Random random = new Random(1);
+            using (BinaryWriter writer = new BinaryWriter(File.Create(wav)))
+            {
+                int samples = 44100 * 2;
+                writer.Write(new[] { 'R', 'I', 'F', 'F' });
+                writer.Write(36 + samples * 2);
+                writer.Write(new[] { 'W', 'A', 'V', 'E', 'f', 'm', 't', ' ' });
+                writer.Write(16);
+                writer.Write((short)1);
+                writer.Write((short)1);
+                writer.Write(44100);
+                writer.Write(44100 * 2);
+                writer.Write((short)2);
+                writer.Write((short)16);
+                writer.Write(new[] { 'd', 'a', 't', 'a' });
+                writer.Write(samples * 2);
+                for (int i = 0; i < samples; i++)
+                    writer.Write((short)(8000 * Math.Sin(2 * Math.PI * 440 * i / 44100) + random.Next(-300, 300)));
+            }
+            string flac = Path.Combine(this.dir, name);
+            Process.Start(new ProcessStartInfo("flac", "-s " + options + " \"" + wav + "\" -o \"" + flac + "\"") { UseShellExecute = false }).WaitForExit();
+            File.Delete(wav);
+            return flac;
+        }
+
+        private void ClickOptimize()
+        {
+            Button optimize = this.Get<Button>("optimize");
+            this.Call("optimize_Click", this.form, EventArgs.Empty);
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!optimize.Enabled && watch.Elapsed < TimeSpan.FromMinutes(1))
+                Application.DoEvents();
+            Assert.True(optimize.Enabled);
         }
 
         [Fact]
@@ -128,6 +169,46 @@ namespace FLAC_Optimizer.Tests
             Assert.Equal("Ready", this.Get<Label>("label3").Text);
             Assert.True(this.Get<Label>("label2").Visible);
             Assert.False(this.Get<Button>("optimize").Enabled);
+        }
+
+        [Fact]
+        public void OptimizeReplacesOnlySmallerFiles()
+        {
+            string shrinks = this.Encode("shrinks.flac", "-0");
+            string optimal = this.Encode("optimal.flac", "-8 --no-padding");
+            string larger = this.Encode("larger.flac", "-8 -e -p --no-padding");
+            long before = new FileInfo(shrinks).Length;
+            byte[] optimalBytes = File.ReadAllBytes(optimal);
+            byte[] largerBytes = File.ReadAllBytes(larger);
+            this.Drop(shrinks, optimal, larger);
+            this.ClickOptimize();
+
+            ListView list = this.Get<ListView>("listView1");
+            long after = new FileInfo(shrinks).Length;
+            Assert.True(after < before);
+            Assert.Equal(after.ToString(), list.Items[0].SubItems[2].Text);
+            Assert.Equal((before - after).ToString(), list.Items[0].SubItems[3].Text);
+            Assert.Equal(((before - after) * 100.0 / before).ToString("0.00") + "％ decreased", list.Items[0].SubItems[4].Text);
+            Assert.Equal(optimalBytes, File.ReadAllBytes(optimal));
+            Assert.Equal("最適化済み", list.Items[1].SubItems[4].Text);
+            Assert.Equal(largerBytes, File.ReadAllBytes(larger));
+            Assert.Equal("エラー", list.Items[2].SubItems[4].Text);
+            Assert.Equal(Color.Red, list.Items[2].BackColor);
+            double average = (before - after) * 100.0 / (before + optimalBytes.Length + largerBytes.Length);
+            Assert.Equal("Optimized AVG  " + average.ToString("0.00") + "％", this.Get<Label>("label3").Text);
+            Assert.Equal(((before - after) / 1024.0).ToString("0.##") + " KB を減少した", this.Get<Label>("label1").Text);
+
+            this.ClickOptimize();
+            Assert.Equal("0", list.Items[0].SubItems[3].Text);
+        }
+
+        [Fact]
+        public void OptimizeThrowsForFileThatIsNotFlac()
+        {
+            string bad = this.Write("bad.flac", "not flac");
+            Assert.ThrowsAny<Exception>(() => this.Call("Optimize", bad, 8L, 0));
+            Assert.Equal("not flac", File.ReadAllText(bad));
+            Assert.Equal(new[] { bad }, Directory.GetFiles(this.dir));
         }
     }
 }
