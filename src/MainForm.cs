@@ -79,7 +79,8 @@ namespace FLAC_Optimizer
                 }
             }
             this.label3.Text = this.listView1.Items.Count.ToString() + " Items";
-            if (this.listView1.Items.Count > 0)
+            // During a run (wait cursor on), optimize stays disabled until the run ends.
+            if (this.listView1.Items.Count > 0 && !Application.UseWaitCursor)
             {
                 this.optimize.Enabled = true;
             }
@@ -93,7 +94,7 @@ namespace FLAC_Optimizer
         private OptimizedResult Optimize(string flac, long orgsize, int index)
         {
             // The temp file sits beside the source so the later move stays on the same volume.
-            string lpFileName = flac.Replace(".flac", "123456789temp.flac");
+            string lpFileName = Path.ChangeExtension(flac, null) + "123456789temp.flac";
             Process process = new Process();
             process.StartInfo.FileName = "flac.exe";
             process.StartInfo.Arguments = "--no-padding --verify \"" + flac + "\" -8 -o \"" + lpFileName + "\"";
@@ -103,9 +104,11 @@ namespace FLAC_Optimizer
             process.StartInfo.RedirectStandardError = true;
             process.StartInfo.CreateNoWindow = true;
             process.Start();
-            // Output is redirected but never read, so the encoder can block if it writes more than
-            // the pipe buffer holds.
+            // The redirected output is read and dropped, so the encoder never blocks on a full pipe.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             process.WaitForExit();
+            process.Dispose();
             // If the encoder failed and wrote no temp file, this throws and the caller's catch
             // reports it.
             long length = new FileInfo(lpFileName).Length;
@@ -168,7 +171,7 @@ namespace FLAC_Optimizer
                 }
             }
             this.label3.Text = this.listView1.Items.Count.ToString() + " Items";
-            if (this.listView1.Items.Count <= 0)
+            if (this.listView1.Items.Count <= 0 || Application.UseWaitCursor)
                 return;
             this.optimize.Enabled = true;
         }
@@ -176,6 +179,7 @@ namespace FLAC_Optimizer
         private async void optimize_Click(object sender, EventArgs e)
         {
             this.optimize.Enabled = false;
+            this.Reset.Enabled = false;
             this.label3.Text = "Optimizing";
             TaskbarManager.Instance.SetProgressState(TaskbarProgressBarState.Normal);
             Application.UseWaitCursor = true;
@@ -264,6 +268,7 @@ namespace FLAC_Optimizer
             // ff is cleared so a second run rebuilds it from the current list rows.
             this.ff.Clear();
             this.optimize.Enabled = true;
+            this.Reset.Enabled = true;
         }
 
         protected override void Dispose(bool disposing)

@@ -94,11 +94,16 @@ namespace FLAC_Optimizer.Tests
         private void ClickOptimize()
         {
             Button optimize = this.Get<Button>("optimize");
+            Button reset = this.Get<Button>("Reset");
             this.Call("optimize_Click", this.form, EventArgs.Empty);
+            // While the run uses the rows, neither a drop nor reset may start another run or clear them.
+            this.Drop();
+            bool enabledDuringRun = optimize.Enabled || reset.Enabled;
             Stopwatch watch = Stopwatch.StartNew();
-            while (!optimize.Enabled && watch.Elapsed < TimeSpan.FromMinutes(1))
+            while (Application.UseWaitCursor && watch.Elapsed < TimeSpan.FromMinutes(1))
                 Application.DoEvents();
-            Assert.True(optimize.Enabled);
+            Assert.False(enabledDuringRun);
+            Assert.True(optimize.Enabled && reset.Enabled);
         }
 
         [Fact]
@@ -203,12 +208,18 @@ namespace FLAC_Optimizer.Tests
         }
 
         [Fact]
-        public void OptimizeThrowsForFileThatIsNotFlac()
+        public void OptimizeKeepsFileThatIsNotFlacOrHasUpperCaseExtension()
         {
             string bad = this.Write("bad.flac", "not flac");
             Assert.ThrowsAny<Exception>(() => this.Call("Optimize", bad, 8L, 0));
             Assert.Equal("not flac", File.ReadAllText(bad));
             Assert.Equal(new[] { bad }, Directory.GetFiles(this.dir));
+
+            // Windows' folder search also finds ".FLAC"; its temp file must not be the file itself.
+            string upper = this.Encode("optimal.FLAC", "-8 --no-padding");
+            byte[] bytes = File.ReadAllBytes(upper);
+            this.Call("Optimize", upper, (long)bytes.Length, 1);
+            Assert.Equal(bytes, File.ReadAllBytes(upper));
         }
     }
 }
