@@ -42,7 +42,7 @@ namespace FLAC_Optimizer
         private Label label3;
         private Timer timer1;
         private FolderBrowserDialog folderBrowserDialog1;
-        private List<FlacFile> ff = new List<FlacFile>();
+        private List<FlacFile> flacfiles = new List<FlacFile>();
 
         public MainForm()
         {
@@ -94,10 +94,10 @@ namespace FLAC_Optimizer
         private OptimizedResult Optimize(string flac, long orgsize, int index)
         {
             // The temp file sits beside the source so the later move stays on the same volume.
-            string lpFileName = Path.ChangeExtension(flac, null) + "123456789temp.flac";
+            string tempfile = Path.ChangeExtension(flac, null) + "123456789temp.flac";
             Process process = new Process();
             process.StartInfo.FileName = "flac.exe";
-            process.StartInfo.Arguments = "--no-padding --verify \"" + flac + "\" -8 -o \"" + lpFileName + "\"";
+            process.StartInfo.Arguments = "--no-padding --verify \"" + flac + "\" -8 -o \"" + tempfile + "\"";
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardInput = true;
             process.StartInfo.RedirectStandardOutput = true;
@@ -111,28 +111,28 @@ namespace FLAC_Optimizer
             process.Dispose();
             // If the encoder failed and wrote no temp file, this throws and the caller's catch
             // reports it.
-            long length = new FileInfo(lpFileName).Length;
-            long num = orgsize - length;
+            long length = new FileInfo(tempfile).Length;
+            long delta = orgsize - length;
             string state;
             // Only a strictly smaller result replaces the original; equal or larger output is
             // discarded.
-            if (num > 0L)
+            if (delta > 0L)
             {
                 File.Delete(flac);
-                File.Move(lpFileName, flac);
-                System.Threading.Interlocked.Add(ref this.savedsize, num);
-                state = (num * 100.0 / orgsize).ToString("0.00") + "％ decreased";
+                File.Move(tempfile, flac);
+                System.Threading.Interlocked.Add(ref this.savedsize, delta);
+                state = (delta * 100.0 / orgsize).ToString("0.00") + "％ decreased";
             }
             else
             {
-                File.Delete(lpFileName);
+                File.Delete(tempfile);
                 // Zero delta means already optimal; a larger output is shown as an error row.
-                state = num == 0L ? "最適化済み" : "エラー";
+                state = delta == 0L ? "最適化済み" : "エラー";
             }
             // Counters are updated with Interlocked because up to four workers call this at once.
             System.Threading.Interlocked.Increment(ref this.current);
             System.Threading.Interlocked.Add(ref this.totalorgsize, orgsize);
-            return new OptimizedResult(index, length.ToString(), num.ToString(), state);
+            return new OptimizedResult(index, length.ToString(), delta.ToString(), state);
         }
 
         private void timer1_Tick(object sender, EventArgs e)
@@ -189,10 +189,10 @@ namespace FLAC_Optimizer
                 // Column 1 holds the byte size recorded when the file was added; each worker re-reads
                 // the size the file has when the run starts.
                 long orgsize = Convert.ToInt64(listViewItem.SubItems[1].Text);
-                this.ff.Add(new FlacFile(listViewItem.Index, orgsize, listViewItem.SubItems[5].Text));
+                this.flacfiles.Add(new FlacFile(listViewItem.Index, orgsize, listViewItem.SubItems[5].Text));
             }
             
-            this.count = this.ff.Count;
+            this.count = this.flacfiles.Count;
             
             IProgress<OptimizedResult> progress = new Progress<OptimizedResult>((OptimizedResult result) =>
             {
@@ -234,14 +234,14 @@ namespace FLAC_Optimizer
                 this.savedsize = 0L;
 
                 // Four concurrent encoder processes at most.
-                Parallel.For(0, this.ff.Count, new ParallelOptions()
+                Parallel.For(0, this.flacfiles.Count, new ParallelOptions()
                 {
                     MaxDegreeOfParallelism = 4
                 }, i =>
                 {
                     try
                     {
-                        var result = this.Optimize(this.ff[i].path, new FileInfo(this.ff[i].path).Length, this.ff[i].index);
+                        var result = this.Optimize(this.flacfiles[i].path, new FileInfo(this.flacfiles[i].path).Length, this.flacfiles[i].index);
                         progress.Report(result);
                         // current may already include other workers' increments, so the taskbar
                         // value can jump ahead by more than one.
@@ -265,8 +265,8 @@ namespace FLAC_Optimizer
             TaskbarManager.Instance.SetProgressState(TaskbarProgressBarState.NoProgress);
             this.gb = this.mb = this.kb = (double)(this.count = this.current = 0);
             this.savedsize = 0L;
-            // ff is cleared so a second run rebuilds it from the current list rows.
-            this.ff.Clear();
+            // flacfiles is cleared so a second run rebuilds it from the current list rows.
+            this.flacfiles.Clear();
             this.optimize.Enabled = true;
             this.Reset.Enabled = true;
         }
