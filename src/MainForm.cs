@@ -73,8 +73,7 @@ namespace FLAC_Optimizer
                         items[0] = Path.GetFileName(path);
                         items[1] = new FileInfo(path).Length.ToString();
                         items[5] = path;
-                        ListViewItem listViewItem = new ListViewItem(items);
-                        this.listView1.Items.Add(listViewItem);
+                        this.listView1.Items.Add(new ListViewItem(items));
                     }
                 }
             }
@@ -156,7 +155,7 @@ namespace FLAC_Optimizer
         {
             if (this.folderBrowserDialog1.ShowDialog() != DialogResult.OK)
                 return;
-            this.path = this.folderBrowserDialog1.SelectedPath.ToString();
+            this.path = this.folderBrowserDialog1.SelectedPath;
             this.label2.Visible = false;
             string[] items = new string[6];
             foreach (string file in Directory.GetFiles(path, "*.flac", SearchOption.AllDirectories))
@@ -166,8 +165,7 @@ namespace FLAC_Optimizer
                     items[0] = Path.GetFileName(file);
                     items[1] = new FileInfo(file).Length.ToString();
                     items[5] = file;
-                    ListViewItem listViewItem = new ListViewItem(items);
-                    this.listView1.Items.Add(listViewItem);
+                    this.listView1.Items.Add(new ListViewItem(items));
                 }
             }
             this.label3.Text = this.listView1.Items.Count.ToString() + " Items";
@@ -263,7 +261,7 @@ namespace FLAC_Optimizer
             this.label3.Text = "Optimized AVG  " + (this.savedsize * 100.0 / this.totalorgsize).ToString("0.00") + "％";
             SystemSounds.Asterisk.Play();
             TaskbarManager.Instance.SetProgressState(TaskbarProgressBarState.NoProgress);
-            this.gb = this.mb = this.kb = (double)(this.count = this.current = 0);
+            this.gb = this.mb = this.kb = this.count = this.current = 0;
             this.savedsize = 0L;
             // flacfiles is cleared so a second run rebuilds it from the current list rows.
             this.flacfiles.Clear();

@@ -22,9 +22,9 @@ namespace FLAC_Optimizer.Properties
         {
             get
             {
-                if (object.ReferenceEquals((object)FLAC_Optimizer.Properties.Resources.resourceMan, (object)null))
-                    FLAC_Optimizer.Properties.Resources.resourceMan = new ResourceManager("FLAC_Optimizer.Properties.Resources", typeof(FLAC_Optimizer.Properties.Resources).Assembly);
-                return FLAC_Optimizer.Properties.Resources.resourceMan;
+                if (object.ReferenceEquals(resourceMan, null))
+                    resourceMan = new ResourceManager("FLAC_Optimizer.Properties.Resources", typeof(Resources).Assembly);
+                return resourceMan;
             }
         }
 
@@ -33,11 +33,11 @@ namespace FLAC_Optimizer.Properties
         {
             get
             {
-                return FLAC_Optimizer.Properties.Resources.resourceCulture;
+                return resourceCulture;
             }
             set
             {
-                FLAC_Optimizer.Properties.Resources.resourceCulture = value;
+                resourceCulture = value;
             }
         }
     }
